@@ -409,7 +409,7 @@ public static partial class ChannelMusicCapture
                 UnionChoice = 1,           // WTD_CHOICE_FILE
                 File = filePointer,
                 StateAction = 1,           // WTD_STATEACTION_VERIFY
-                ProviderFlags = ProcessQueryLimitedInformation
+                ProviderFlags = 0x00001000 // WTD_CACHE_ONLY_URL_RETRIEVAL
             };
             // Only a zero result counts as a valid signature.
             try { return WinVerifyTrust(new IntPtr(-1), ref action, ref data) == 0; }
