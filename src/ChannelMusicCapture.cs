@@ -457,9 +457,9 @@ public static partial class ChannelMusicCapture
                 var format = new WaveFormat {
                     Tag = 1,
                     Channels = 2,
-                    Rate = (uint)SampleRate,
-                    ByteRate = (uint)(SampleRate * FrameBytes),
-                    BlockAlign = (ushort)FrameBytes,
+                    Rate = SampleRate,
+                    ByteRate = SampleRate * FrameBytes,
+                    BlockAlign = FrameBytes,
                     Bits = 16
                 };
                 Check(audioClient.Initialize(
