@@ -319,7 +319,6 @@ public static partial class ChannelMusicCapture
                         continue;
                     }
 
-                    // DisplayIcon can carry a trailing resource index after the exe.
                     var installLocation = product.GetValue("InstallLocation") as string;
                     if (MatchesDirectory(directories, installLocation))
                     {
@@ -328,6 +327,7 @@ public static partial class ChannelMusicCapture
 
                     var uninstallLocation = GetExecutableDirectory(
                         product.GetValue("UninstallString") as string);
+                    // DisplayIcon can carry a trailing resource index after the exe.
                     var iconLocation = GetExecutableDirectory(
                         product.GetValue("DisplayIcon") as string);
                     if (MatchesDirectory(directories, uninstallLocation) ||
